@@ -1,0 +1,6 @@
+using System.Windows;
+
+namespace Teltetia.QuickDataViewer {
+    public partial class App : Application {
+    }
+}
