@@ -1,4 +1,3 @@
-using Teltetia.QuickDataViewer.AppResources;
 using System;
 using System.Collections.Generic;
 using System.Configuration;
