@@ -79,7 +79,9 @@ namespace Teltetia.QuickDataViewer.Stubs
                                 database = Login(message, reply);
                                 break;
                             case 0x01:
-                                Answer(reply, database, Encoding.Unicode.GetString(message, BitConverter.ToInt32(message, 0), message.Length - BitConverter.ToInt32(message, 0)), new List<SqliteParameter>(), false);
+                                // The text follows the ALL_HEADERS block, whose first 4 bytes give its length.
+                                int headers = BitConverter.ToInt32(message, 0);
+                                Answer(reply, database, Encoding.Unicode.GetString(message, headers, message.Length - headers), new List<SqliteParameter>(), false);
                                 break;
                             case 0x03:
                                 Rpc(message, reply, database);
