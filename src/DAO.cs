@@ -93,7 +93,7 @@ namespace Teltetia.QuickDataViewer
                                     while (reader.Read())
                                     {
                                         // Only column 0, the database name, is kept.
-                                        databases.Add((string)reader.GetString(0));
+                                        databases.Add(reader.GetString(0));
                                     }
                                     if (!reader.NextResult())
                                     {

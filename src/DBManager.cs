@@ -139,22 +139,17 @@ namespace Teltetia.QuickDataViewer
                 {
                     await sqlConnection.OpenAsync();
 
-                    Func<DataTable> func = () =>
-                    {
-                        return sqlConnection.GetSchema("Tables");
-                    };
-
                     // The schema query runs on a pool thread because GetSchema has no async form.
-                    DataTable myTable = await Task.Run(func);
+                    DataTable dataTable = await Task.Run(() => sqlConnection.GetSchema("Tables"));
 
-                    foreach (DataRow _row in myTable.Rows)
+                    foreach (DataRow row in dataTable.Rows)
                     {
                         // In the "Tables" schema collection column 2 holds the table name and
                         // column 3 its type; only base tables are kept, so views are left to
                         // GetViews.
-                        string name = (string)_row[2];
+                        string name = (string)row[2];
 
-                        string type = (string)_row[3];
+                        string type = (string)row[3];
 
                         if (type.Equals("BASE TABLE"))
                             tables.Add(name);
@@ -182,17 +177,12 @@ namespace Teltetia.QuickDataViewer
                 {
                     await sqlConnection.OpenAsync();
 
-                    Func<DataTable> func = () =>
-                    {
-                        return sqlConnection.GetSchema("Views");
-                    };
+                    DataTable dataTable = await Task.Run(() => sqlConnection.GetSchema("Views"));
 
-                    DataTable myTable = await Task.Run(func);
-
-                    foreach (DataRow _row in myTable.Rows)
+                    foreach (DataRow row in dataTable.Rows)
                     {
                         // Column 2 of the "Views" collection holds the view name.
-                        string name = (string)_row[2];
+                        string name = (string)row[2];
 
                         result.Add(name);
                     }
