@@ -48,9 +48,8 @@ namespace Teltetia.QuickDataViewer {
             // "||", so all load errors stay visible.
             if (tbMessage.Text == string.Empty) {
                 tbMessage.Text = string.Format("{0}: {1}", ERROR, message);
-                return;
             } else {
-                tbMessage.Text += string.Format("{0} {1}: {2}", "|| ", ERROR, message);
+                tbMessage.Text += string.Format("||  {0}: {1}", ERROR, message);
             }
         }
     }

@@ -40,7 +40,7 @@ namespace Teltetia.QuickDataViewer
             if (tbMessage.Text == string.Empty)
                 tbMessage.Text = $"{methodName}: {message}";
             else
-                tbMessage.Text += $"{@"|| "} {methodName}: {message}";
+                tbMessage.Text += $"||  {methodName}: {message}";
         }
 
         private async void cbDatabases_SelectionChanged(object sender, SelectionChangedEventArgs e)
